@@ -295,9 +295,9 @@ namespace JC2MPModule
             SetupProcess();
 
             ApplicationProcess.Start();
+            State = ApplicationState.Running;
             ApplicationProcess.BeginOutputReadLine();
             ApplicationProcess.BeginErrorReadLine();
-            State = ApplicationState.Running;
         }
 
         [ScheduleableTask]

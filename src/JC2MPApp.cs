@@ -16,7 +16,7 @@ namespace JC2MPModule
     public class JC2MPApp : AppServerBase, IApplicationWrapper, IHasReadableConsole, IHasWriteableConsole, IHasSimpleUserList
     {
         [Serializable]
-        private class Setting
+        private record Setting
         {
             public string Node;
             public string Name;
@@ -81,7 +81,7 @@ namespace JC2MPModule
             {
                 Settings.Add(s, Value);
             }
-            var text = JsonConvert.SerializeObject(Settings);
+            var text = JsonConvert.SerializeObject(Settings.ToList());
             File.WriteAllText("jc2settings.json", text);
             return true;
         }
@@ -92,7 +92,7 @@ namespace JC2MPModule
             State = ApplicationState.Ready;
             if (File.Exists("jc2settings.json"))
             {
-                Settings = JsonConvert.DeserializeObject<Dictionary<Setting, string>>(File.ReadAllText("jc2settings.json"));
+                Settings = JsonConvert.DeserializeObject<List<KeyValuePair<Setting, string>>>(File.ReadAllText("jc2settings.json")).ToDictionary(p => p.Key, p => p.Value);
                 foreach (var _s in Settings)
                 {
                     Setting setting = _s.Key;

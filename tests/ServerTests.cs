@@ -1,4 +1,5 @@
 using ModuleShared;
+using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -93,6 +94,24 @@ namespace Tests
             Assert.Equal(["Rico was kicked", "Sheldon was banned", "Refused Sheldon: banned"],
                 app.ConsoleEntries.Where(e => e.Contents.Contains(" was ") || e.Contents.StartsWith("Refused")).Select(e => e.Contents));
             Assert.DoesNotContain(app.ConsoleEntries, e => e.Source == "error");
+        }
+
+        [Fact]
+        public void SettingsSetFromTheConsoleAreSentAgainAfterARestart()
+        {
+            StartAndWaitForReady();
+            app.WriteLine("SetSetting World Time 12");
+            app.WriteLine("SetSetting World TimeStep 2");
+            app.WriteLine("SetSetting World Time 15");
+            WaitFor(() => ServerSaid("Setting value: World - Time = 15") == 1);
+            var beforeRestart = app.ConsoleEntries.Count;
+
+            app.Restart();
+            WaitFor(() => app.ConsoleEntries.Skip(beforeRestart).Count(e => e.Contents.StartsWith("Setting value: ")) == 4);
+
+            Assert.Equal(["Setting value: World - Time = 15", "Setting value: World - TimeStep = 2"],
+                app.ConsoleEntries.Skip(beforeRestart).Select(e => e.Contents).Where(c => c.StartsWith("Setting value: ")).Distinct().Order());
+            Assert.Equal(2, JArray.Parse(File.ReadAllText("jc2settings.json")).Count);
         }
 
         [Fact]

@@ -124,14 +124,14 @@ namespace JC2MPModule
         [MessageHandler("\\[PLAYER\\] (STEAM_[0-5]:[01]:\\d+) has joined: \\((.+?)\\) \\(([0-9]+)\\) \\((.+?)\\)")]
         internal bool PlayerJoin(Match match)
         {
-            IPAddress.TryParse(match.Groups[4].Value, out var IP);
+            IPEndPoint.TryParse(match.Groups[4].Value, out var EndPoint);
             var user = new SimpleUser
             {
                 Id = match.Groups[1].Value,
                 Name = match.Groups[2].Value,
                 SessionID = match.Groups[3].Value,
                 JoinTime = DateTime.UtcNow,
-                RemoteEndpoint = new IPEndPoint(IP, 0)
+                RemoteEndpoint = EndPoint
             };
             Users.Add(user);
             UserJoins.InvokeSafe(this, new UserEventArgs(user));

@@ -47,6 +47,9 @@ namespace Tests
 
             Assert.Empty(app.Users);
             Assert.Equal([user], left);
+
+            app.ProcessOutput("[PLAYER] STEAM_0:1:43 has joined: (Sheldon) (4) (10.1.2.4:5000)");
+            Assert.Equal("10.1.2.4:5000", Assert.Single(app.Users).RemoteEndpoint.ToString());
         }
 
         [Fact]

@@ -174,8 +174,8 @@ namespace JC2MPModule
 
         public bool IsGameServerInstalled()
         {
-            var ASAPath = Path.Combine(Path.Combine(module.settings.JC2MP.SteamCMDPath, "261140"));
-            return File.Exists(Path.Combine(ASAPath, JC2MPAppPath[module.os]));
+            var jc2mpPath = Path.Combine(module.settings.JC2MP.SteamCMDPath, "261140");
+            return File.Exists(Path.Combine(jc2mpPath, JC2MPAppPath[module.os]));
         }
 
         private void SetupProcess()
@@ -233,10 +233,10 @@ namespace JC2MPModule
 
         private void ApplicationProcess_Exited(object sender, EventArgs e)
         {
-            var mewantstorestart = State == ApplicationState.Restarting;
+            var restartWanted = State == ApplicationState.Restarting;
             State = ApplicationState.Stopped;
             Users.Clear();
-            if (mewantstorestart)
+            if (restartWanted)
             {
                 Start();
             }

@@ -93,11 +93,9 @@ namespace JC2MPModule
             if (File.Exists("jc2settings.json"))
             {
                 Settings = JsonConvert.DeserializeObject<List<KeyValuePair<Setting, string>>>(File.ReadAllText("jc2settings.json")).ToDictionary(p => p.Key, p => p.Value);
-                foreach (var _s in Settings)
+                foreach (var setting in Settings)
                 {
-                    Setting setting = _s.Key;
-                    string Value = _s.Value;
-                    SetSetting(setting.Node, setting.Name,Value);
+                    SetSetting(setting.Key.Node, setting.Key.Name, setting.Value);
                 }
             }
             else
@@ -268,7 +266,7 @@ namespace JC2MPModule
             var defaultconfigPath = Path.Combine(jc2mpPath, "default_config.lua");
             if (!File.Exists(configPath) )
             {
-                File.Copy(defaultconfigPath, Path.Combine(jc2mpPath, "config.lua"));
+                File.Copy(defaultconfigPath, configPath);
             }
             var luaPath = Path.Combine(jc2mpPath, "scripts/amp/server/");
             var ampLuaPath = Path.Combine(luaPath, "amp.lua");
